@@ -361,7 +361,8 @@ namespace Service
                 }
                 else
                 {
-                    if (def_gateway.ToString().IndexOf("10.200.0.") != 0 && def_gateway.ToString().IndexOf("10.8.") != 0)
+                    // An empty gateway means no adapter has the configured name: no route is changed.
+                    if (def_gateway != "" && def_gateway.ToString().IndexOf("10.200.0.") != 0 && def_gateway.ToString().IndexOf("10.8.") != 0)
                     {
                         try
                         {
