@@ -13,6 +13,7 @@ namespace zenvatra
         {
             IsThisStartup.isthisstartup_bool = e.Args.Contains(autostart_arg, StringComparer.OrdinalIgnoreCase);
             base.OnStartup(e);
+            new MainWindow().Show();
         }
     }
 }

@@ -103,6 +103,8 @@ namespace zenvatra
         public MainWindow()
         {
             InitializeComponent();
+            // Saved settings go into the fields and controls before their change handlers are attached.
+            load_nastroiki();
             
             #region tb
             // Setting the last DNS check 12 h 1 min 1 s in the past makes any check with an
