@@ -36,11 +36,9 @@ namespace DotRas
 
     public sealed class RasDevice
     {
-        public string Name { get; private set; }
-
         public static RasDevice GetDeviceByName(string name, RasDeviceType deviceType)
         {
-            return new RasDevice { Name = name };
+            return new RasDevice();
         }
     }
 
@@ -53,13 +51,11 @@ namespace DotRas
     {
         public string Name { get; private set; }
         public string PhoneNumber { get; set; }
-        public RasVpnStrategy VpnStrategy { get; private set; }
-        public RasDevice Device { get; private set; }
         public RasEntryOptions Options { get; } = new RasEntryOptions();
 
         public static RasEntry CreateVpnEntry(string name, string phoneNumber, RasVpnStrategy strategy, RasDevice device)
         {
-            return new RasEntry { Name = name, PhoneNumber = phoneNumber, VpnStrategy = strategy, Device = device };
+            return new RasEntry { Name = name, PhoneNumber = phoneNumber };
         }
 
         public bool Update()
