@@ -108,8 +108,12 @@ namespace Service.Tests
         [InlineData("0")]
         public void Start_with_switch_missing_or_off_changes_no_route(string value)
         {
-            if (value != null) { SetConfig("isservice_block", value); }
-            SetConfig("non_block_ips", "198.51.100.7");
+            // null: the service's key is not there at all.
+            if (value != null)
+            {
+                SetConfig("isservice_block", value);
+                SetConfig("non_block_ips", "198.51.100.7");
+            }
 
             service.Start();
 

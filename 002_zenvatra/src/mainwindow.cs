@@ -261,7 +261,7 @@ namespace zenvatra
 
                 String aa = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text.ToString();
                 int bb = Array.IndexOf(this.addresslist, IPAddress.Parse(aa));
-                // Mode "3" marks a double-chain connection; the index part is built the same way
+                // Mode "3" marks a PPTP connection; the index part is built the same way
                 // as for the standard server grid.
                 this.try_to_connect("3:" + bb, e);
             }
@@ -288,7 +288,7 @@ namespace zenvatra
                 }
                 String aa = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text.ToString();
                 int bb = Array.IndexOf(this.addresslist, IPAddress.Parse(aa));
-                // Mode "4" marks a quadruple-chain connection; a failed parse or lookup ends in
+                // Mode "4" marks an L2TP connection; a failed parse or lookup ends in
                 // the empty catch as in the other row handlers.
                 this.try_to_connect("4:" + bb, e);
             }
