@@ -47,8 +47,11 @@ namespace zenvatra
                     try
                     {
                         addresslist[i] = Dns.GetHostAddresses(vpn_servers[i]).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
-                        PingReply reply = new Ping().Send(addresslist[i], 2000);
-                        vpn_ping[i] = reply.Status == IPStatus.Success ? reply.RoundtripTime.ToString() : "-";
+                        using (Ping ping = new Ping())
+                        {
+                            PingReply reply = ping.Send(addresslist[i], 2000);
+                            vpn_ping[i] = reply.Status == IPStatus.Success ? reply.RoundtripTime.ToString() : "-";
+                        }
                     }
                     catch
                     {

@@ -245,7 +245,9 @@ namespace zenvatra
                 }
                 download_and_extract("update.zip", folder);
                 Process.Start(Directory.GetFiles(folder, "*.exe", SearchOption.AllDirectories).First());
-                Application.Current.Dispatcher.Invoke(new Action(() => { Application.Current.Shutdown(); }));
+                // The setup program replaces this one: the client ends here, tray icon first.
+                tb.Dispatcher.Invoke(new Action(() => { tb.Dispose(); }));
+                Environment.Exit(0);
             }
             catch
             {
