@@ -120,7 +120,8 @@ namespace zenvatra
 
         /// <summary>
         /// Asks the portal about a sign-in: "ok", "podpiska_end" (subscription over),
-        /// "login_not_mail" or "bad"; "error" when the portal can't be reached.
+        /// "login_not_mail" or "bad"; "error" when the portal can't be reached. On "ok" and
+        /// "podpiska_end" it keeps the sign-in in user_info and reads the account.
         /// </summary>
         public string check_login(string login, string pass)
         {
@@ -135,6 +136,13 @@ namespace zenvatra
                 return "error";
             }
             subs_activate_can_connect = answer != "podpiska_end";
+            if (answer == "ok" || answer == "podpiska_end")
+            {
+                // Every sign-in, typed or saved, reads the account once; get_cabinet_syn reads user_info.
+                user_info[0] = login;
+                user_info[1] = pass;
+                get_cabinet_syn();
+            }
             return answer;
         }
 
@@ -164,13 +172,10 @@ namespace zenvatra
                 {
                     Trace.WriteLine("ERROR: 1 (login_board_login_func)");
                 }
-                user_info[0] = login;
-                user_info[1] = pass;
                 login_in_use = true;
                 clear_form();
                 check_config_files();
                 main_form_open();
-                get_cabinet_syn();
             }
             else if (auth_login_status == "login_not_mail")
             {
