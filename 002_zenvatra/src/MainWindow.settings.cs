@@ -269,7 +269,7 @@ namespace zenvatra
         /// <summary>Deletes the autostart task and the XML file it was made from.</summary>
         public void delete_all_task_xml()
         {
-            run_schtasks("/delete /tn \"" + autostart_task_name + "\" /f");
+            xp_delete_task();
             File.Delete(autostart_task_xml);
         }
 
