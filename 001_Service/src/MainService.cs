@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Net.NetworkInformation;
 using System.Timers;
 using Microsoft.Win32;
@@ -105,8 +106,8 @@ namespace Service
             // delegate.
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
             NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(AddressChangedCallback);
-            // Timer ticks arrive on pool threads and can run at the same time as the
-            // network-change handler. Both write the same fields.
+            // Timer ticks arrive on pool threads and can come while the network-change handler
+            // runs. Both write the same fields, so the passes and unpizdec run one at a time.
             aTimer.Elapsed += new ElapsedEventHandler(onehundredpercentpizdec); // бесконечного цикла
             aTimer.Interval = 10 * 1000; // интервал бесконечного цикла
             aTimer.Enabled = true;
@@ -166,13 +167,15 @@ namespace Service
 
         /// <summary>
         /// Restores normal routing from the in-memory old_* values of the last pass. The registry
-        /// copies written by the block passes are not read back here.
+        /// copies written by the block passes are not read back here. With no blocked gateway,
+        /// nothing is run.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void unpizdec()
         {
             try
             {
-                if (def_gateway != "0.0.0.0")
+                if (def_gateway != "0.0.0.0" && old_def_gateway != "")
                 {
                     pizdec_exec("/C route delete 203.0.113.10 " + old_def_gateway);
                     pizdec_exec("/C route delete 203.0.113.11 " + old_def_gateway);
@@ -189,7 +192,7 @@ namespace Service
                     // Metric 10 is set explicitly on the restored default route.
                     pizdec_exec("/C route add 0.0.0.0 mask 0.0.0.0 " + old_def_gateway + " metric 10");
                 }
-                else
+                else if (old_def_gateway_loc_ip != "")
                 {
                     pizdec_exec("/C route delete 203.0.113.10 " + old_def_gateway_loc_ip);
                     pizdec_exec("/C route delete 203.0.113.11 " + old_def_gateway_loc_ip);
@@ -209,6 +212,7 @@ namespace Service
         /// <summary>
         /// Blocks using only the adapter whose Name equals the configured interface name.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void pizdec_iterface()
         {
             if (Environment.Is64BitOperatingSystem)
@@ -249,10 +253,9 @@ namespace Service
                     if (non_vpn_block_interface == nic.Name)
                     {
                         string ip = string.Empty;
-                        // The address comes from the host-name lookup. It is the machine's first
-                        // IPv4 address, whichever adapter holds it. The loop stops at that first
-                        // IPv4 address whether or not the index was read.
-                        foreach (var ipAddress in Dns.GetHostAddresses(Dns.GetHostName()))
+                        // The address is this adapter's first IPv4 address. The loop stops there
+                        // whether or not the index was read.
+                        foreach (var ipAddress in nic.GetIPProperties().UnicastAddresses.Select(u => u.Address))
                         {
                             if (ipAddress.AddressFamily.ToString() == AddressFamily.InterNetwork.ToString())
                             {
@@ -410,6 +413,7 @@ namespace Service
         /// <summary>
         /// Same blocking as pizdec_iterface, but it considers every adapter.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void pizdec()
         {
             if (Environment.Is64BitOperatingSystem)
@@ -443,12 +447,13 @@ namespace Service
 
             try
             {
-                // Each iteration overwrites def_gateway, def_gateway_loc_ip and interface_id, so
-                // the last adapter enumerated decides the values used below.
+                // Each iteration overwrites def_gateway, def_gateway_loc_ip and interface_id; the
+                // loop stops at the Up adapter that holds the chosen gateway, so its values are
+                // used below.
                 foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     string ip = string.Empty;
-                    foreach (var ipAddress in Dns.GetHostAddresses(Dns.GetHostName()))
+                    foreach (var ipAddress in nic.GetIPProperties().UnicastAddresses.Select(u => u.Address))
                     {
                         if (ipAddress.AddressFamily.ToString() == AddressFamily.InterNetwork.ToString())
                         {
@@ -479,12 +484,11 @@ namespace Service
 
                     if (def_gateway.IndexOf("%") > 0 || def_gateway.IndexOf(":") > 0)
                     {
-                        // The fallback entries come from the current adapter, not from the
-                        // Up-adapter list above.
-                        def_gateway = nic.GetIPProperties().GatewayAddresses.ElementAt(1).Address.ToString();
+                        // IPv6: the next entries of the Up-adapter list are tried, up to the third.
+                        def_gateway = activeDevGatewayAdds.ElementAt(1);
                         if (def_gateway.IndexOf("%") > 0 || def_gateway.IndexOf(":") > 0)
                         {
-                            def_gateway = nic.GetIPProperties().GatewayAddresses.ElementAt(2).Address.ToString();
+                            def_gateway = activeDevGatewayAdds.ElementAt(2);
                         }
                     }
 
@@ -498,6 +502,10 @@ namespace Service
                         {
                             def_gateway_loc_ip = ip;
                         }
+                    }
+                    if (nic.OperationalStatus == OperationalStatus.Up && nic.GetIPProperties().GatewayAddresses.Any(g => g.Address.ToString() == def_gateway))
+                    {
+                        break;
                     }
                 }
 
@@ -633,7 +641,8 @@ namespace Service
 
         /// <summary>
         /// Runs command as arguments to cmd.exe. Start does not wait for it to finish, and its
-        /// output is not read, so the caller gets no result.
+        /// output is not read, so the caller gets no result. The process object is released
+        /// once it has started.
         /// </summary>
         public void pizdec_exec(string command)
         {
@@ -655,6 +664,7 @@ namespace Service
             cmd.StartInfo.Arguments = command;
             cmd.StartInfo.Verb = "runas";
             cmd.Start();
+            cmd.Dispose();
         }
 
         /// <summary>

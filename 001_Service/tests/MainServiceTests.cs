@@ -134,13 +134,14 @@ namespace Service.Tests
         }
 
         [Fact]
-        public void Start_with_an_adapter_that_is_not_there_changes_no_route()
+        public void Start_and_stop_with_an_adapter_that_is_not_there_change_no_route()
         {
             SetConfig("isservice_block", "1");
             SetConfig("non_block_in", "no-such-adapter");
             SetConfig("non_block_ips", "198.51.100.7");
 
             service.Start();
+            service.Stop();
 
             Assert.Empty(Logged(0));
         }
