@@ -8,6 +8,8 @@ using System.Net.NetworkInformation;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using DotRas;
 using Microsoft.Win32;
 using MahApps.Metro.Controls;
@@ -27,6 +29,9 @@ namespace zenvatra
                         if (non_vpn_block_interface == "" || non_vpn_block_interface == "0")
                         {
                             ip_serv_to_connect = addresslist[check_group_serv(server_name_to_connect_new)].ToString();
+                            // No gateway is known yet: the first IPv4 gateway of an adapter that is up
+                            // is taken; with none, First() throws and no route is changed.
+                            def_gateway = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up).SelectMany(n => n.GetIPProperties().GatewayAddresses).Select(g => g.Address.ToString()).First(g => g.IndexOf(":") < 0);
                             Process cmd = new Process();
                             ProcessStartInfo StartInfo = new ProcessStartInfo();
                             StartInfo.RedirectStandardInput = true;
@@ -39,6 +44,7 @@ namespace zenvatra
                             cmd.StartInfo.Arguments = "/C route delete 0.0.0.0 " + def_gateway + "&& route add " + ip_serv_to_connect + " mask 255.255.255.255 " + def_gateway + " metric 1";
                             cmd.StartInfo.Verb = "runas";
                             cmd.Start();
+                            cmd.Dispose();
                         }
                         else
                         {
@@ -110,6 +116,7 @@ namespace zenvatra
                                     cmd2.StartInfo.Arguments = "/C route delete 0.0.0.0 " + def_gateway;
                                     cmd2.StartInfo.Verb = "runas";
                                     cmd2.Start();
+                                    cmd2.Dispose();
                                     Process cmd3 = new Process();
                                     ProcessStartInfo StartInfo3 = new ProcessStartInfo();
                                     StartInfo3.RedirectStandardInput = true;
@@ -122,6 +129,7 @@ namespace zenvatra
                                     cmd3.StartInfo.Arguments = "/C route add " + ip_serv_to_connect + " mask 255.255.255.255 " + def_gateway + " metric 1";
                                     cmd3.StartInfo.Verb = "runas";
                                     cmd3.Start();
+                                    cmd3.Dispose();
                                 }
                             }
                         }
@@ -147,6 +155,7 @@ namespace zenvatra
                     cmd4.StartInfo.Arguments = "/C route delete 0.0.0.0 " + def_gateway;
                     cmd4.StartInfo.Verb = "runas";
                     cmd4.Start();
+                    cmd4.Dispose();
 
                     Process cmd5 = new Process();
                     ProcessStartInfo StartInfo5 = new ProcessStartInfo();
@@ -160,6 +169,7 @@ namespace zenvatra
                     cmd5.StartInfo.Arguments = "/C route add " + ip_serv_to_connect + " mask 255.255.255.255 " + def_gateway + " metric 1";
                     cmd5.StartInfo.Verb = "runas";
                     cmd5.Start();
+                    cmd5.Dispose();
                 }
             }
             catch { Trace.WriteLine("ERROR: 2 (block_non_vpn_traffic)"); }
@@ -180,6 +190,7 @@ namespace zenvatra
                     cmd4.StartInfo.Arguments = "/C route add 0.0.0.0 mask 128.0.0.0 " + this.block_curr_gateway_ip + " && route add 128.0.0.0 mask 128.0.0.0 " + this.block_curr_gateway_ip;
                     cmd4.StartInfo.Verb = "runas";
                     cmd4.Start();
+                    cmd4.Dispose();
                 }
             }
             catch { }
@@ -283,7 +294,7 @@ namespace zenvatra
                         {
                             route_add(this.addresslist[Int32.Parse(getdata[0])].ToString());
                             connect_form(getdata[0], getdata[0], "quadrovpn", getdata[1], getdata[2], getdata[3]);
-                            openvpn_conf_connect_sender_for_reconnect = sender;
+                            openvpn_conf_connect_sender_for_reconnect = server_name_to_connect_new;
                             check_ip_on_config_file((getdata[0]), new_vpn_mode);
                             main_connection_fu("quadro.ovpn");
                         }
@@ -395,6 +406,7 @@ namespace zenvatra
                     cmd3.StartInfo.Arguments = "/C route add " + ip + " " + add_command;
                     cmd3.StartInfo.Verb = "runas";
                     cmd3.Start();
+                    cmd3.Dispose();
                 }
                 catch { }
             }
@@ -550,11 +562,15 @@ namespace zenvatra
                 l2tpdialer.EntryName = l2tpConName;
                 l2tpdialer.PhoneBookPath = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.AllUsers);
 
-                l2tpdialer.DialCompleted += (sender, e) => Dialer_DialCompletedl2tp(sender, e, server1_conn);
+                // The handler of the last call is taken off first, so a completion dials again once.
+                l2tpdialer.DialCompleted -= l2tp_dial_completed;
+                l2tp_dial_completed = (sender, e) => Dialer_DialCompletedl2tp(sender, e, server1_conn);
+                l2tpdialer.DialCompleted += l2tp_dial_completed;
             }
             catch
             {
                 Trace.WriteLine("ERROR 1: (L2TP CONNECTION)");
+                return;
             }
 
             try
@@ -565,7 +581,8 @@ namespace zenvatra
                 // Begin dialing asynchronously.                
                 l2tphandle = l2tpdialer.DialAsync();
 
-                RasConnectionWatcher watcher = new RasConnectionWatcher();
+                if (l2tp_watcher != null) { l2tp_watcher.Dispose(); }
+                RasConnectionWatcher watcher = l2tp_watcher = new RasConnectionWatcher();
                 watcher.Connected += new EventHandler<RasConnectionEventArgs>(connected_pptp);
 
                 // Specify the connection being watched.
@@ -618,7 +635,6 @@ namespace zenvatra
                         try
                         {
                             p.Kill();
-                            break;
                         }
                         catch { Trace.WriteLine("ERROR: 1 (main_connection_fu)"); }
                     }
@@ -635,7 +651,11 @@ namespace zenvatra
                         System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + "pass.txt");
                     }
 
-                    StreamWriter sw_pass = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + "pass.txt", true);
+                    // Only this account may read the file; disconnect_vpn and closing the window delete it.
+                    FileSecurity pass_security = new FileSecurity();
+                    pass_security.SetAccessRuleProtection(true, false);
+                    pass_security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
+                    StreamWriter sw_pass = new StreamWriter(new FileStream(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + "pass.txt", FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, pass_security));
                     sw_pass.WriteLine(this.user_info[0]);
                     sw_pass.WriteLine(this.user_info[1]);
                     sw_pass.Close(); //закрываем и сохраняем 
@@ -684,8 +704,8 @@ namespace zenvatra
 
 
                 openvpn_log_writer = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/bin/log.txt", true);
-                myProcess.BeginOutputReadLine();
                 myProcess.OutputDataReceived += new System.Diagnostics.DataReceivedEventHandler(Process_OutputDataReceived);
+                myProcess.BeginOutputReadLine();
 
                 if (myProcess.HasExited)
                 {

@@ -130,6 +130,7 @@ namespace zenvatra
                             // route commands run with the client's own privileges.
                             procces_add_route.StartInfo.Verb = "runas";
                             procces_add_route.Start();
+                            procces_add_route.Dispose();
 
                             // пример блокировщика всякий левых ип
                             Thread thread_route_one = new Thread(() => exec_few_sec_route("/C route add 0.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip + " && route add 128.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip));
@@ -177,6 +178,7 @@ namespace zenvatra
                                 procces_add_route.StartInfo.Arguments = "/C route add 0.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip + " && route add 128.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip;
                                 procces_add_route.StartInfo.Verb = "runas";
                                 procces_add_route.Start();
+                                procces_add_route.Dispose();
 
                                 // пример блокировщика всякий левых ип
                                 Thread thread_route_two = new Thread(() => exec_few_sec_route("/C route add 0.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip + " && route add 128.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip));
@@ -502,6 +504,7 @@ namespace zenvatra
             procces_add_route.StartInfo.Arguments = execommand;
             procces_add_route.StartInfo.Verb = "runas";
             procces_add_route.Start();
+            procces_add_route.Dispose();
         }
 
         //--------------------------------------------------------------------- helpers
@@ -758,13 +761,16 @@ namespace zenvatra
 
                 dialer.EntryName = EntryName;
                 dialer.PhoneBookPath = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.AllUsers);
-                // A new DialCompleted handler is attached on every call, including retries, so
-                // handlers pile up on the shared dialer and a later completion calls each of them.
-                dialer.DialCompleted += (sender, e) => Dialer_DialCompleted(sender, e, server1_conn);
+                // The handler of the last call, a retry included, is taken off the shared dialer
+                // first, so a completion dials again once.
+                dialer.DialCompleted -= pptp_dial_completed;
+                pptp_dial_completed = (sender, e) => Dialer_DialCompleted(sender, e, server1_conn);
+                dialer.DialCompleted += pptp_dial_completed;
             }
             catch
             {
                 Trace.WriteLine("ERROR: 1 (main_connect_pptp)");
+                return;
             }
             try
             {
@@ -775,7 +781,8 @@ namespace zenvatra
 
                 // The watcher reports the connection through connected_pptp, which does the
                 // success display.
-                RasConnectionWatcher rasWatcher = new RasConnectionWatcher();
+                if (pptp_watcher != null) { pptp_watcher.Dispose(); }
+                RasConnectionWatcher rasWatcher = pptp_watcher = new RasConnectionWatcher();
                 rasWatcher.Connected += connected_pptp;
                 rasWatcher.Handle = handle;
                 rasWatcher.EnableRaisingEvents = true;

@@ -276,6 +276,14 @@ namespace zenvatra
             {
                 un_block_non_vpn();
             }
+            try
+            {
+                System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/pass.txt");
+            }
+            catch
+            {
+                Trace.WriteLine("ERROR: 1 (MainWindow_Closing)");
+            }
             tb.Dispose();
         }
 

@@ -35,7 +35,7 @@ namespace zenvatra
         {
             string str_temp_pass = md5_hex(pass);
             string str_temp_hash = md5_hex(login + str_temp_pass + "CLIENT_CHECK_SALT_PLACEHOLDER");
-            string data = "apro_login=" + login + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=" + cmd;
+            string data = "apro_login=" + Uri.EscapeDataString(login) + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=" + cmd;
             WebClient wb = new WebClient();
             wb.Headers.Add("User-Agent", "evtanor");
             wb.Headers["Content-type"] = "application/x-www-form-urlencoded";

@@ -52,7 +52,7 @@ namespace zenvatra
 
                     try
                     {
-                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + user_info[0] + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_enable");
+                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + Uri.EscapeDataString(user_info[0]) + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_enable");
                     }
                     catch
                     {
@@ -61,7 +61,7 @@ namespace zenvatra
                         wb.Proxy = proxy;
                         wb.Headers.Add("User-Agent", "evtanor");
                         wb.Headers["Content-type"] = "application/x-www-form-urlencoded";
-                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + user_info[0] + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_enable");
+                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + Uri.EscapeDataString(user_info[0]) + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_enable");
                     }
                 }
                 catch
@@ -95,7 +95,7 @@ namespace zenvatra
 
                     try
                     {
-                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + user_info[0] + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_disable");
+                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + Uri.EscapeDataString(user_info[0]) + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_disable");
                     }
                     catch
                     {
@@ -104,7 +104,7 @@ namespace zenvatra
                         wb.Proxy = proxy;
                         wb.Headers.Add("User-Agent", "evtanor");
                         wb.Headers["Content-type"] = "application/x-www-form-urlencoded";
-                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + user_info[0] + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_disable");
+                        string result = wb.UploadString("https://client-portal.example/clients/vpn_client/cabinet", "apro_login=" + Uri.EscapeDataString(user_info[0]) + "&apro_pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&cmd=auto_ex_disable");
                     }
                 }
                 catch
@@ -248,14 +248,14 @@ namespace zenvatra
                     string str_temp_hash = sbb.ToString();
                     try
                     {
-                        wb.DownloadString("https://client-portal.example/clients/vpn_client/dbl_save_route" + "?user=" + user_info[0] + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
+                        wb.DownloadString("https://client-portal.example/clients/vpn_client/dbl_save_route" + "?user=" + Uri.EscapeDataString(user_info[0]) + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
                     }
                     catch
                     {
                         WebProxy proxy = new WebProxy("203.0.113.10:7199", true);
                         proxy.Credentials = new NetworkCredential("PROXY_USER_PLACEHOLDER", "PROXY_PASSWORD_PLACEHOLDER");
                         wb.Proxy = proxy;
-                        wb.DownloadString("https://client-portal.example/clients/vpn_client/dbl_save_route" + "?user=" + user_info[0] + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
+                        wb.DownloadString("https://client-portal.example/clients/vpn_client/dbl_save_route" + "?user=" + Uri.EscapeDataString(user_info[0]) + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
                     }
                 }
 
@@ -279,14 +279,14 @@ namespace zenvatra
                     string str_temp_hash = sbb.ToString();
                     try
                     {
-                        wb.DownloadString("https://client-portal.example/clients/vpn_client/quad_save_route" + "?user=" + user_info[0] + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
+                        wb.DownloadString("https://client-portal.example/clients/vpn_client/quad_save_route" + "?user=" + Uri.EscapeDataString(user_info[0]) + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
                     }
                     catch
                     {
                         WebProxy proxy = new WebProxy("203.0.113.10:7199", true);
                         proxy.Credentials = new NetworkCredential("PROXY_USER_PLACEHOLDER", "PROXY_PASSWORD_PLACEHOLDER");
                         wb.Proxy = proxy;
-                        wb.DownloadString("https://client-portal.example/clients/vpn_client/quad_save_route" + "?user=" + user_info[0] + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
+                        wb.DownloadString("https://client-portal.example/clients/vpn_client/quad_save_route" + "?user=" + Uri.EscapeDataString(user_info[0]) + "&pass=" + str_temp_pass + "&apro_check=" + str_temp_hash + "&" + send_str);
                     }
                 }
             }
@@ -315,6 +315,7 @@ namespace zenvatra
                     iProcess.StartInfo.Arguments = "/C route delete 0.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip + " && route delete 128.0.0.0 mask 128.0.0.0 " + block_curr_gateway_ip;
                     iProcess.StartInfo.Verb = "runas";
                     iProcess.Start();
+                    iProcess.Dispose();
                 }
             }
             catch
@@ -486,6 +487,7 @@ namespace zenvatra
                 wh4.Set();
                 Thread.Sleep(500);
                 wh4.Reset();
+                wh4.Close();
                 foreach (Process myProc in Process.GetProcesses())
                 {
                     if (myProc.ProcessName.StartsWith("openvpn"))
@@ -493,7 +495,6 @@ namespace zenvatra
                         try
                         {
                             myProc.Kill();
-                            break;
                         }
                         catch
                         {
@@ -664,6 +665,7 @@ namespace zenvatra
                     iProcess.StartInfo.Arguments = "/C route delete " + ip_serv_to_connect + " mask 255.255.255.255 " + def_gateway + " metric 1";
                     iProcess.StartInfo.Verb = "runas";
                     iProcess.Start();
+                    iProcess.Dispose();
                 }
             }
             catch

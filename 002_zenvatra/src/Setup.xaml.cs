@@ -19,11 +19,10 @@ namespace zenvatra
         public Window1()
         {
             InitializeComponent();
-            // This runs before begin() fills the adapter list, so SelectedValue is set while the
-            // combo box has no items yet.
+            // begin() fills the adapter list first, so that the saved entry can be selected in it.
+            this.begin();
             load_config_if_el();
             this.main_settings_save_btn.Click += new RoutedEventHandler(this.save_network_card);
-            this.begin();
         }
         public void load_config_if_el()
         {
@@ -89,9 +88,9 @@ namespace zenvatra
                     {
                         physical_address = "0";
                     }
-                    // First() throws when no adapter that is up has a gateway; the catch then
-                    // skips saving non_block_in, though the IP list below is still saved.
-                    var gateway = NetworkInterface.GetAllNetworkInterfaces().SelectMany((NetworkInterface nics) => nics.GetIPProperties().GatewayAddresses, (NetworkInterface nics, GatewayIPAddressInformation props) => new { nics, props }).Where(x => x.nics.OperationalStatus == OperationalStatus.Up).Select(@as => @as.props.Address.ToString()).First();
+                    // FirstOrDefault() gives null when no adapter that is up has a gateway; the
+                    // adapter is saved either way.
+                    var gateway = NetworkInterface.GetAllNetworkInterfaces().SelectMany((NetworkInterface nics) => nics.GetIPProperties().GatewayAddresses, (NetworkInterface nics, GatewayIPAddressInformation props) => new { nics, props }).Where(x => x.nics.OperationalStatus == OperationalStatus.Up).Select(@as => @as.props.Address.ToString()).FirstOrDefault();
                     RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\\\EvtaNor Connector\\\\Config");
 
                     rk.SetValue("non_block_in", physical_address);
@@ -99,7 +98,7 @@ namespace zenvatra
                 }
                 catch
                 {
-
+                    MessageBox.Show("Не удалось сохранить сетевой интерфейс.", "Внимание");
                 }
             }
             // Saved in its own try so the IP list is written even when no adapter is selected or
@@ -114,7 +113,7 @@ namespace zenvatra
                 }
                 catch
                 {
-
+                    MessageBox.Show("Не удалось сохранить список IP-адресов.", "Внимание");
                 }
                 
             

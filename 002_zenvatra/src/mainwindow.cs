@@ -50,6 +50,10 @@ namespace zenvatra
 
         private RasHandle handle;
         private RasHandle l2tphandle;
+        private EventHandler<DialCompletedEventArgs> pptp_dial_completed;
+        private EventHandler<DialCompletedEventArgs> l2tp_dial_completed;
+        private RasConnectionWatcher pptp_watcher;
+        private RasConnectionWatcher l2tp_watcher;
 
         public StreamWriter openvpn_log_writer;
 

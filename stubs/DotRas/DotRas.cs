@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Net;
 
@@ -150,7 +151,7 @@ namespace DotRas
         }
     }
 
-    public sealed class RasConnectionWatcher
+    public sealed class RasConnectionWatcher : Component
     {
         public RasHandle Handle { get; set; }
         public bool EnableRaisingEvents { get; set; }
