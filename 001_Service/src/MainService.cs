@@ -17,7 +17,7 @@ namespace Service
         /// <summary>
         /// Ten-second recheck interval. The timer stays off until OnStart enables it.
         /// </summary>
-        private System.Timers.Timer aTimer = new System.Timers.Timer(10 * 1000);
+        private System.Timers.Timer recheck_timer = new System.Timers.Timer(10 * 1000);
         public string def_gateway = "";
         public string def_gateway_loc_ip = "";
         public string old_def_gateway = "";
@@ -99,21 +99,20 @@ namespace Service
 
             // This runs one pass before subscribing, so routes are set at start instead of waiting
             // for the first network change or timer tick.
-            object senders = new object();
-            EventArgs es = new EventArgs();;
-            AddressChangedCallback(senders, es); // для первоначальной проверки
+            AddressChangedCallback(this, EventArgs.Empty); // для первоначальной проверки
             // Both events share one handler. Its (object, EventArgs) signature fits either event's
             // delegate.
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
             NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(AddressChangedCallback);
             // Timer ticks arrive on pool threads and can come while the network-change handler
-            // runs. Both write the same fields, so the passes and unpizdec run one at a time.
-            aTimer.Elapsed += new ElapsedEventHandler(onehundredpercentpizdec); // бесконечного цикла
-            aTimer.Interval = 10 * 1000; // интервал бесконечного цикла
-            aTimer.Enabled = true;
+            // runs. Both write the same fields, so the passes and un_block_non_vpn_traffic run one
+            // at a time.
+            recheck_timer.Elapsed += new ElapsedEventHandler(recheck_timer_elapsed); // бесконечного цикла
+            recheck_timer.Interval = 10 * 1000; // интервал бесконечного цикла
+            recheck_timer.Enabled = true;
         }
 
-        public void onehundredpercentpizdec(Object source, ElapsedEventArgs e)
+        public void recheck_timer_elapsed(Object source, ElapsedEventArgs e)
         {
             if (isblock_work)
             {
@@ -121,11 +120,11 @@ namespace Service
                 // scanned.
                 if (non_vpn_block_interface != "" && non_vpn_block_interface != "0")
                 {
-                    pizdec_iterface();
+                    block_non_vpn_traffic_on_interface();
                 }
                 else
                 {
-                    pizdec();
+                    block_non_vpn_traffic();
                 }
             }
         }
@@ -138,15 +137,15 @@ namespace Service
                 // the timer back on.
                 if (interface_id == "")
                 {
-                    aTimer.Enabled = false;
+                    recheck_timer.Enabled = false;
                 }
                 if (non_vpn_block_interface != "" && non_vpn_block_interface != "0")
                 {
-                    pizdec_iterface();
+                    block_non_vpn_traffic_on_interface();
                 }
                 else
                 {
-                    pizdec();
+                    block_non_vpn_traffic();
                 }
             }
         }
@@ -157,7 +156,7 @@ namespace Service
             // not re-read afterwards.
             if (isblock_work)
             {
-                unpizdec();
+                un_block_non_vpn_traffic();
             }
         }
 
@@ -171,14 +170,14 @@ namespace Service
         /// nothing is run.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public void unpizdec()
+        public void un_block_non_vpn_traffic()
         {
             try
             {
                 if (def_gateway != "0.0.0.0" && old_def_gateway != "")
                 {
-                    pizdec_exec("/C route delete 203.0.113.10 " + old_def_gateway);
-                    pizdec_exec("/C route delete 203.0.113.11 " + old_def_gateway);
+                    exec_cmd("/C route delete 203.0.113.10 " + old_def_gateway);
+                    exec_cmd("/C route delete 203.0.113.11 " + old_def_gateway);
 
                     if (non_block_ips_old != "" && non_block_ips_old != null)
                     {
@@ -186,25 +185,25 @@ namespace Service
                         // example, "A\r\n\r\nB\r\n" gives A and B.
                         foreach (string non_block_ip in non_block_ips_old.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            pizdec_exec("/C route delete " + non_block_ip.ToString() + " " + old_def_gateway);
+                            exec_cmd("/C route delete " + non_block_ip + " " + old_def_gateway);
                         }
                     }
                     // Metric 10 is set explicitly on the restored default route.
-                    pizdec_exec("/C route add 0.0.0.0 mask 0.0.0.0 " + old_def_gateway + " metric 10");
+                    exec_cmd("/C route add 0.0.0.0 mask 0.0.0.0 " + old_def_gateway + " metric 10");
                 }
                 else if (old_def_gateway_loc_ip != "")
                 {
-                    pizdec_exec("/C route delete 203.0.113.10 " + old_def_gateway_loc_ip);
-                    pizdec_exec("/C route delete 203.0.113.11 " + old_def_gateway_loc_ip);
+                    exec_cmd("/C route delete 203.0.113.10 " + old_def_gateway_loc_ip);
+                    exec_cmd("/C route delete 203.0.113.11 " + old_def_gateway_loc_ip);
 
                     if (non_block_ips_old != "" && non_block_ips_old != null)
                     {
                         foreach (string non_block_ip in non_block_ips_old.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            pizdec_exec("/C route delete " + non_block_ip.ToString() + " " + old_def_gateway_loc_ip);
+                            exec_cmd("/C route delete " + non_block_ip + " " + old_def_gateway_loc_ip);
                         }
                     }
-                    pizdec_exec("/C route add 0.0.0.0 mask 0.0.0.0 " + old_def_gateway_loc_ip + " metric 10");
+                    exec_cmd("/C route add 0.0.0.0 mask 0.0.0.0 " + old_def_gateway_loc_ip + " metric 10");
                 }
             }catch { }
         }
@@ -213,7 +212,7 @@ namespace Service
         /// Blocks using only the adapter whose Name equals the configured interface name.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public void pizdec_iterface()
+        public void block_non_vpn_traffic_on_interface()
         {
             if (Environment.Is64BitOperatingSystem)
             {
@@ -257,7 +256,7 @@ namespace Service
                         // whether or not the index was read.
                         foreach (var ipAddress in nic.GetIPProperties().UnicastAddresses.Select(u => u.Address))
                         {
-                            if (ipAddress.AddressFamily.ToString() == AddressFamily.InterNetwork.ToString())
+                            if (ipAddress.AddressFamily == AddressFamily.InterNetwork)
                             {
                                 ip = ipAddress.ToString();
                                 try
@@ -303,9 +302,9 @@ namespace Service
                 {
                     // IndexOf(...) != 0 means "does not start with". A next hop starting with
                     // either prefix is left alone, and no routes are changed on this pass.
-                    if (def_gateway_loc_ip.ToString().IndexOf("10.200.0.") != 0 && def_gateway_loc_ip.ToString().IndexOf("10.8.") != 0)
+                    if (def_gateway_loc_ip.IndexOf("10.200.0.") != 0 && def_gateway_loc_ip.IndexOf("10.8.") != 0)
                     {
-                        old_def_gateway_loc_ip = def_gateway_loc_ip.ToString();
+                        old_def_gateway_loc_ip = def_gateway_loc_ip;
 
                         try
                         {
@@ -340,24 +339,24 @@ namespace Service
                         // removed. Otherwise every default route goes.
                         if (interface_id != "")
                         {
-                            pizdec_exec("/C route delete 0.0.0.0 if " + interface_id);
+                            exec_cmd("/C route delete 0.0.0.0 if " + interface_id);
                         }
                         else
                         {
-                            pizdec_exec("/C route delete 0.0.0.0");
+                            exec_cmd("/C route delete 0.0.0.0");
                         }
 
 
                         // Host routes to the two servers and the allowed list are pinned to the
                         // current next hop, so they still work once the default route is gone.
-                        pizdec_exec("/C route add 203.0.113.10 " + def_gateway_loc_ip.ToString());
-                        pizdec_exec("/C route add 203.0.113.11 " + def_gateway_loc_ip.ToString());
+                        exec_cmd("/C route add 203.0.113.10 " + def_gateway_loc_ip);
+                        exec_cmd("/C route add 203.0.113.11 " + def_gateway_loc_ip);
 
                         if (non_block_ips_old != "" && non_block_ips_old != null)
                         {
                             foreach (string non_block_ip in non_block_ips_old.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                pizdec_exec("/C route add " + non_block_ip.ToString() + " " + def_gateway_loc_ip.ToString());
+                                exec_cmd("/C route add " + non_block_ip + " " + def_gateway_loc_ip);
                             }
                         }
                     }
@@ -365,7 +364,7 @@ namespace Service
                 else
                 {
                     // An empty gateway means no adapter has the configured name: no route is changed.
-                    if (def_gateway != "" && def_gateway.ToString().IndexOf("10.200.0.") != 0 && def_gateway.ToString().IndexOf("10.8.") != 0)
+                    if (def_gateway != "" && def_gateway.IndexOf("10.200.0.") != 0 && def_gateway.IndexOf("10.8.") != 0)
                     {
                         try
                         {
@@ -387,21 +386,22 @@ namespace Service
                         }
                         catch { }
 
-                        // unpizdec reads this in-memory copy to put the default route back.
+                        // un_block_non_vpn_traffic reads this in-memory copy to put the default route
+                        // back.
                         old_def_gateway = def_gateway;
 
                         // Only the default route through this gateway is removed. Default routes
                         // via other gateways stay.
-                        pizdec_exec("/C route delete 0.0.0.0 " + def_gateway);
+                        exec_cmd("/C route delete 0.0.0.0 " + def_gateway);
 
-                        pizdec_exec("/C route add 203.0.113.10 " + def_gateway);
-                        pizdec_exec("/C route add 203.0.113.11 " + def_gateway);
+                        exec_cmd("/C route add 203.0.113.10 " + def_gateway);
+                        exec_cmd("/C route add 203.0.113.11 " + def_gateway);
 
                         if (non_block_ips_old != "" && non_block_ips_old != null)
                         {
                             foreach (string non_block_ip in non_block_ips_old.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                pizdec_exec("/C route add " + non_block_ip.ToString() + " " + def_gateway);
+                                exec_cmd("/C route add " + non_block_ip + " " + def_gateway);
                             }
                         }
                     }
@@ -411,10 +411,10 @@ namespace Service
         }
 
         /// <summary>
-        /// Same blocking as pizdec_iterface, but it considers every adapter.
+        /// Same blocking as block_non_vpn_traffic_on_interface, but it considers every adapter.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public void pizdec()
+        public void block_non_vpn_traffic()
         {
             if (Environment.Is64BitOperatingSystem)
             {
@@ -455,7 +455,7 @@ namespace Service
                     string ip = string.Empty;
                     foreach (var ipAddress in nic.GetIPProperties().UnicastAddresses.Select(u => u.Address))
                     {
-                        if (ipAddress.AddressFamily.ToString() == AddressFamily.InterNetwork.ToString())
+                        if (ipAddress.AddressFamily == AddressFamily.InterNetwork)
                         {
                             ip = ipAddress.ToString();
                             try
@@ -480,7 +480,7 @@ namespace Service
 
 
 
-                    def_gateway = activeDevGatewayAdds.First().ToString();
+                    def_gateway = activeDevGatewayAdds.First();
 
                     if (def_gateway.IndexOf("%") > 0 || def_gateway.IndexOf(":") > 0)
                     {
@@ -511,9 +511,9 @@ namespace Service
 
                 if (def_gateway == "0.0.0.0")
                 {
-                    if (def_gateway_loc_ip.ToString().IndexOf("10.200.0.") != 0 && def_gateway_loc_ip.ToString().IndexOf("10.8.") != 0)
+                    if (def_gateway_loc_ip.IndexOf("10.200.0.") != 0 && def_gateway_loc_ip.IndexOf("10.8.") != 0)
                     {
-                        old_def_gateway_loc_ip = def_gateway_loc_ip.ToString();
+                        old_def_gateway_loc_ip = def_gateway_loc_ip;
 
                         try
                         {
@@ -548,12 +548,11 @@ namespace Service
                         // diagnostics.
                         try
                         {
-                            var tww = DateTime.Now;
-                            var test = tww.ToString("HH:mm:ss tt");
+                            string time = DateTime.Now.ToString("HH:mm:ss tt");
 
                             RegistryKey key64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                             RegistryKey rk = key64.CreateSubKey("SOFTWARE\\EvtaNor Connector\\Config");
-                            rk.SetValue("test", "delete 0.0.0.0 and"+def_gateway_loc_ip.ToString()+" ("+ def_gateway+") "  + test);
+                            rk.SetValue("test", "delete 0.0.0.0 and"+def_gateway_loc_ip+" ("+ def_gateway+") "  + time);
                             rk.Close();
 
                             key64.Close();
@@ -562,29 +561,29 @@ namespace Service
 
                         if (interface_id != "")
                         {
-                            pizdec_exec("/C route delete 0.0.0.0 if " + interface_id);
+                            exec_cmd("/C route delete 0.0.0.0 if " + interface_id);
                         }
                         else
                         {
-                            pizdec_exec("/C route delete 0.0.0.0");
+                            exec_cmd("/C route delete 0.0.0.0");
                         }
 
 
-                        pizdec_exec("/C route add 203.0.113.10 " + def_gateway_loc_ip.ToString());
-                        pizdec_exec("/C route add 203.0.113.11 " + def_gateway_loc_ip.ToString());
+                        exec_cmd("/C route add 203.0.113.10 " + def_gateway_loc_ip);
+                        exec_cmd("/C route add 203.0.113.11 " + def_gateway_loc_ip);
 
                         if (non_block_ips_old != "" && non_block_ips_old != null)
                         {
                             foreach (string non_block_ip in non_block_ips_old.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                pizdec_exec("/C route add " + non_block_ip.ToString() + " " + def_gateway_loc_ip.ToString());
+                                exec_cmd("/C route add " + non_block_ip + " " + def_gateway_loc_ip);
                             }
                         }
                     }
                 }
                 else
                 {
-                    if (def_gateway.ToString().IndexOf("10.200.0.") != 0 && def_gateway.ToString().IndexOf("10.8.") != 0)
+                    if (def_gateway.IndexOf("10.200.0.") != 0 && def_gateway.IndexOf("10.8.") != 0)
                     {
                         try
                         {
@@ -610,27 +609,26 @@ namespace Service
 
                         try
                         {
-                            var tww = DateTime.Now;
-                            var test = tww.ToString("HH:mm:ss tt");
+                            string time = DateTime.Now.ToString("HH:mm:ss tt");
                             RegistryKey key64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                             RegistryKey rk = key64.CreateSubKey("SOFTWARE\\EvtaNor Connector\\Config");
-                            rk.SetValue("test", "delete 0.0.0.0 OK"+ def_gateway+ " "+test);
+                            rk.SetValue("test", "delete 0.0.0.0 OK"+ def_gateway+ " "+time);
                             rk.Close();
 
                             key64.Close();
                         }
                         catch { }
 
-                        pizdec_exec("/C route delete 0.0.0.0 " + def_gateway);
+                        exec_cmd("/C route delete 0.0.0.0 " + def_gateway);
 
-                        pizdec_exec("/C route add 203.0.113.10 " + def_gateway);
-                        pizdec_exec("/C route add 203.0.113.11 " + def_gateway);
+                        exec_cmd("/C route add 203.0.113.10 " + def_gateway);
+                        exec_cmd("/C route add 203.0.113.11 " + def_gateway);
 
                         if (non_block_ips_old != "" && non_block_ips_old != null)
                         {
                             foreach (string non_block_ip in non_block_ips_old.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                pizdec_exec("/C route add " + non_block_ip.ToString() + " " + def_gateway);
+                                exec_cmd("/C route add " + non_block_ip + " " + def_gateway);
                             }
                         }
                     }
@@ -644,7 +642,7 @@ namespace Service
         /// output is not read, so the caller gets no result. The process object is released
         /// once it has started.
         /// </summary>
-        public void pizdec_exec(string command)
+        public void exec_cmd(string command)
         {
             // Any command containing cmd.exe operators, quotes or line breaks is dropped without
             // running. Such a registry entry simply gets no route.
