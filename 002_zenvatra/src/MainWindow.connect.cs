@@ -56,7 +56,7 @@ namespace zenvatra
                                     string def_gateway_loc_ip_dev = string.Empty;
                                     foreach (IPAddress ip4 in Dns.GetHostAddresses(Dns.GetHostName()))
                                     {
-                                        if (ip4.AddressFamily.ToString() == AddressFamily.InterNetwork.ToString())
+                                        if (ip4.AddressFamily == AddressFamily.InterNetwork)
                                         {
                                             def_gateway_loc_ip_dev = ip4.ToString();
                                             break;
@@ -79,7 +79,7 @@ namespace zenvatra
                                     string def_gateway_loc_ip_dev = string.Empty;
                                     foreach (IPAddress ip4 in Dns.GetHostAddresses(Dns.GetHostName()))
                                     {
-                                        if (ip4.AddressFamily.ToString() == AddressFamily.InterNetwork.ToString())
+                                        if (ip4.AddressFamily == AddressFamily.InterNetwork)
                                         {
                                             def_gateway_loc_ip_dev = ip4.ToString();
                                             break;
@@ -87,15 +87,15 @@ namespace zenvatra
                                     }
 
 
-                                    var reqmkrj = NetworkInterface.GetAllNetworkInterfaces()
+                                    var up_gateways = NetworkInterface.GetAllNetworkInterfaces()
                                    .SelectMany(nics => nics.GetIPProperties().GatewayAddresses, (nics, props) => new { nics, props })
                                    .Where(e => e.nics.OperationalStatus == OperationalStatus.Up)
                                    .Select(e => e.props.Address.ToString());
-                                    def_gateway = reqmkrj.First().ToString();
+                                    def_gateway = up_gateways.First();
 
                                     if (def_gateway.IndexOf("%") > 0 || def_gateway.IndexOf(":") > 0)
                                     {
-                                        def_gateway = reqmkrj.ElementAt(1).ToString();
+                                        def_gateway = up_gateways.ElementAt(1);
                                     }
                                     if (def_gateway == "0.0.0.0" || def_gateway == "")
                                     {
@@ -225,7 +225,7 @@ namespace zenvatra
 
         public void try_co_connect_th(object sender, EventArgs e)
         {
-            connector_cancel_btn.Dispatcher.Invoke(new System.Action(() => { connector_cancel_btn.IsEnabled = false; }), new object[] { });
+            connector_cancel_btn.Dispatcher.Invoke(new System.Action(() => { connector_cancel_btn.IsEnabled = false; }));
             timer2.Start();
             try
             {
@@ -236,29 +236,29 @@ namespace zenvatra
                         string def_gateway_loc_ip_dev = string.Empty;
                         foreach (IPAddress ip4 in Dns.GetHostAddresses(Dns.GetHostName()))
                         {
-                            if (ip4.AddressFamily.ToString() == AddressFamily.InterNetwork.ToString())
+                            if (ip4.AddressFamily == AddressFamily.InterNetwork)
                             {
                                 def_gateway_loc_ip_dev = ip4.ToString();
                                 break;
                             }
                         }
 
-                        var reqmqr = NetworkInterface.GetAllNetworkInterfaces()
+                        var up_gateways = NetworkInterface.GetAllNetworkInterfaces()
                        .SelectMany(nics => nics.GetIPProperties().GatewayAddresses, (nics, props) => new { nics, props })
                        .Where(ip => ip.nics.OperationalStatus == OperationalStatus.Up)
                        .Select(ip => ip.props.Address.ToString());
 
 
-                        if (reqmqr.First().ToString().IndexOf("%") > 0 || reqmqr.First().ToString().IndexOf(":") > 0)
+                        if (up_gateways.First().IndexOf("%") > 0 || up_gateways.First().IndexOf(":") > 0)
                         {
-                            if (reqmqr.ElementAt(1).ToString().IndexOf("%") <= 0 && reqmqr.ElementAt(1).ToString().IndexOf(":") <= 0)
+                            if (up_gateways.ElementAt(1).IndexOf("%") <= 0 && up_gateways.ElementAt(1).IndexOf(":") <= 0)
                             {
-                                def_gateway = reqmqr.ElementAt(1).ToString();
+                                def_gateway = up_gateways.ElementAt(1);
                             }
                         }
                         else
                         {
-                            def_gateway = reqmqr.First().ToString();
+                            def_gateway = up_gateways.First();
                         }
 
                         if (def_gateway == "0.0.0.0" || def_gateway == "")
@@ -375,24 +375,24 @@ namespace zenvatra
                     }
                     catch { }
 
-                    string baseadd1 = "";
+                    string old_gateway = "";
                     try
                     {
                         RegistryKey key2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + @"EvtaNor Connector\" + @"Config");
-                        baseadd1 = (string)key2.GetValue("old_def_gateway");
+                        old_gateway = (string)key2.GetValue("old_def_gateway");
                         key2.Close();
                     }
                     catch { }
 
-                    string add_command = "";
-                    if (baseadd1 == "0.0.0.0" && def_gateway_local_ip != String.Empty)
+                    string gateway = "";
+                    if (old_gateway == "0.0.0.0" && def_gateway_local_ip != String.Empty)
                     {
-                        add_command = def_gateway_local_ip;
+                        gateway = def_gateway_local_ip;
                     }
-                    else { add_command = baseadd1; }
+                    else { gateway = old_gateway; }
 
                     IPAddress gateway_address;
-                    if (!IPAddress.TryParse(add_command, out gateway_address)) { add_command = ""; }
+                    if (!IPAddress.TryParse(gateway, out gateway_address)) { gateway = ""; }
 
                     Process cmd3 = new Process();
                     ProcessStartInfo StartInfo3 = new ProcessStartInfo();
@@ -403,7 +403,7 @@ namespace zenvatra
                     cmd3.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     cmd3.StartInfo = StartInfo3;
                     cmd3.StartInfo.CreateNoWindow = true;
-                    cmd3.StartInfo.Arguments = "/C route add " + ip + " " + add_command;
+                    cmd3.StartInfo.Arguments = "/C route add " + ip + " " + gateway;
                     cmd3.StartInfo.Verb = "runas";
                     cmd3.Start();
                     cmd3.Dispose();
@@ -412,30 +412,30 @@ namespace zenvatra
             }
         }
 
-        public void check_ip_on_config_file(string conf_file_xxx, string ip_for_conf_file_xxx)
+        public void check_ip_on_config_file(string server_index, string vpn_mode)
         {
             try
             {
-                string open_conf_file_xxx = "";
-                if (ip_for_conf_file_xxx == "0")
+                string conf_file = "";
+                if (vpn_mode == "0")
                 {
-                    open_conf_file_xxx = "standard.ovpn";
+                    conf_file = "standard.ovpn";
                 }
-                else if (ip_for_conf_file_xxx == "1")
+                else if (vpn_mode == "1")
                 {
-                    open_conf_file_xxx = "double.ovpn";
+                    conf_file = "double.ovpn";
                 }
-                else if (ip_for_conf_file_xxx == "2")
+                else if (vpn_mode == "2")
                 {
-                    open_conf_file_xxx = "quadro.ovpn";
+                    conf_file = "quadro.ovpn";
                 }
-                else if (ip_for_conf_file_xxx == "5")
+                else if (vpn_mode == "5")
                 {
-                    open_conf_file_xxx = "standard_TCP.ovpn";
+                    conf_file = "standard_TCP.ovpn";
                 }
 
                 StreamReader sr;
-                sr = new StreamReader(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + open_conf_file_xxx);
+                sr = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "/config/" + conf_file);
 
                 string file_IP = "";
                 string s2 = "";
@@ -462,13 +462,13 @@ namespace zenvatra
                 file_IP = file_IP.Substring(0, file_IP.IndexOf(" "));
                 if (file_IP == "")
                 {
-                    file_IP = "remote " + this.addresslist[Int32.Parse(conf_file_xxx)].ToString() + " " + file_IP_old.Substring(8);
+                    file_IP = "remote " + this.addresslist[Int32.Parse(server_index)].ToString() + " " + file_IP_old.Substring(8);
                     sr.Close();
                     if (file_IP_old == file_IP)
                     {
                         if (!block_outside_dns_available)
                         {
-                            StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + open_conf_file_xxx);
+                            StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "/config/" + conf_file);
                             s2 = s2 + Environment.NewLine + "setenv opt block-outside-dns";
                             sw.Write(s2);
                             sw.Close();
@@ -477,7 +477,7 @@ namespace zenvatra
                     else
                     {
                         s2 = s2.Replace(file_IP_old, file_IP);
-                        StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + open_conf_file_xxx);
+                        StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "/config/" + conf_file);
 
                         if (!block_outside_dns_available)
                         {
@@ -490,11 +490,11 @@ namespace zenvatra
                 else
                 {
                     sr.Close();
-                    if (file_IP == this.addresslist[Int32.Parse(conf_file_xxx)].ToString())
+                    if (file_IP == this.addresslist[Int32.Parse(server_index)].ToString())
                     {
                         if (!block_outside_dns_available)
                         {
-                            StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + open_conf_file_xxx);
+                            StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "/config/" + conf_file);
                             s2 = s2 + Environment.NewLine + "setenv opt block-outside-dns";
                             sw.Write(s2);
                             sw.Close();
@@ -502,8 +502,8 @@ namespace zenvatra
                     }
                     else
                     {
-                        s2 = s2.Replace(file_IP, this.addresslist[Int32.Parse(conf_file_xxx)].ToString());
-                        StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + open_conf_file_xxx);
+                        s2 = s2.Replace(file_IP, this.addresslist[Int32.Parse(server_index)].ToString());
+                        StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "/config/" + conf_file);
 
                         if (!block_outside_dns_available)
                         {
@@ -529,7 +529,7 @@ namespace zenvatra
                 connect_main_progressbar.Dispatcher.Invoke(new System.Action(() =>
                 {
                     connect_main_progressbar.Value = 20;
-                }), new object[] { });
+                }));
 
                 pbk.Open();
 
@@ -646,16 +646,16 @@ namespace zenvatra
             {
                 try
                 {
-                    if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + "pass.txt"))
+                    if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "/config/" + "pass.txt"))
                     {
-                        System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + "pass.txt");
+                        System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + "/config/" + "pass.txt");
                     }
 
                     // Only this account may read the file; disconnect_vpn and closing the window delete it.
                     FileSecurity pass_security = new FileSecurity();
                     pass_security.SetAccessRuleProtection(true, false);
                     pass_security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
-                    StreamWriter sw_pass = new StreamWriter(new FileStream(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + "pass.txt", FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, pass_security));
+                    StreamWriter sw_pass = new StreamWriter(new FileStream(AppDomain.CurrentDomain.BaseDirectory + "/config/" + "pass.txt", FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, pass_security));
                     sw_pass.WriteLine(this.user_info[0]);
                     sw_pass.WriteLine(this.user_info[1]);
                     sw_pass.Close(); //закрываем и сохраняем 
@@ -666,11 +666,11 @@ namespace zenvatra
 
                 if (Environment.OSVersion.Version.Major == 5 || Environment.Is64BitOperatingSystem == false)
                 {
-                    StartInfo = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\bin\\xp\\" + "openvpn.exe");
+                    StartInfo = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + "\\bin\\xp\\" + "openvpn.exe");
                 }
                 else
                 {
-                    StartInfo = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\bin\\" + "openvpn.exe");
+                    StartInfo = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + "\\bin\\" + "openvpn.exe");
                 }
 
 
@@ -698,12 +698,12 @@ namespace zenvatra
 
                 myProcess.StartInfo.Arguments = "--config " + server_name + " --auth-user-pass pass.txt" + proxy + " --service EvtaNorService 0";
 
-                myProcess.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\config";
+                myProcess.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + "\\config";
                 myProcess.StartInfo.Verb = "runas";
                 myProcess.Start();
 
 
-                openvpn_log_writer = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/bin/log.txt", true);
+                openvpn_log_writer = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "/bin/log.txt", true);
                 myProcess.OutputDataReceived += new System.Diagnostics.DataReceivedEventHandler(Process_OutputDataReceived);
                 myProcess.BeginOutputReadLine();
 

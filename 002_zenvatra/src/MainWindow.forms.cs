@@ -278,7 +278,7 @@ namespace zenvatra
             }
             try
             {
-                System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/pass.txt");
+                System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + "/config/pass.txt");
             }
             catch
             {

@@ -264,7 +264,7 @@ namespace zenvatra
         {
             try
             {
-                string folder = AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/";
+                string folder = AppDomain.CurrentDomain.BaseDirectory + "/config/";
                 if (all_conf_files.Any(need_file => need_file != null && !File.Exists(folder + need_file)))
                 {
                     download_config_files();
@@ -280,7 +280,7 @@ namespace zenvatra
         {
             try
             {
-                download_and_extract("configs.zip", AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config");
+                download_and_extract("configs.zip", AppDomain.CurrentDomain.BaseDirectory + "/config");
             }
             catch
             {

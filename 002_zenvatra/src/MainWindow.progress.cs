@@ -67,7 +67,7 @@ namespace zenvatra
                             {
                                 // A file that is missing or locked is logged and skipped so the
                                 // remaining files are still deleted.
-                                File.Delete(System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + need_file);
+                                File.Delete(System.AppDomain.CurrentDomain.BaseDirectory + "/config/" + need_file);
                             }
                             catch
                             {
@@ -100,8 +100,8 @@ namespace zenvatra
                         // space, so the substring starts at the address itself; the address then
                         // runs up to the next comma, and a line with no comma after it throws and
                         // lands in the outer catch.
-                        string ifconfig_cutter = str.Substring(str.IndexOf(",route-gateway ") + 15);
-                        block_curr_gateway_ip = ifconfig_cutter.Substring(0, ifconfig_cutter.IndexOf(","));
+                        string gateway_cutter = str.Substring(str.IndexOf(",route-gateway ") + 15);
+                        block_curr_gateway_ip = gateway_cutter.Substring(0, gateway_cutter.IndexOf(","));
                         block_curr_local_ip = block_curr_gateway_ip;
 
                         // The one second wait gives the tunnel adapter time to come up before
@@ -205,13 +205,13 @@ namespace zenvatra
                             {
 
                                 // CHECKING TAP ADAPTER AND DOWNLOAD TAP DRIVERS IF NESSESARY
-                                ProcessStartInfo installfile = new ProcessStartInfo(System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "/bin/tap_install.exe");
+                                ProcessStartInfo installfile = new ProcessStartInfo(System.AppDomain.CurrentDomain.BaseDirectory + "/bin/tap_install.exe");
                                 installfile.UseShellExecute = false;
                                 installfile.RedirectStandardInput = true;
                                 installfile.RedirectStandardOutput = true;
                                 Process procins = new Process();
                                 procins.StartInfo = installfile;
-                                procins.StartInfo.WorkingDirectory = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\bin";
+                                procins.StartInfo.WorkingDirectory = System.AppDomain.CurrentDomain.BaseDirectory + "\\bin";
                                 procins.StartInfo.Verb = "runas";
                                 procins.Start();
                                 // The wait blocks until the installer exits, so the reconnect
@@ -387,7 +387,7 @@ namespace zenvatra
                                     {
                                         try
                                         {
-                                            File.Delete(System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "/config/" + need_file);
+                                            File.Delete(System.AppDomain.CurrentDomain.BaseDirectory + "/config/" + need_file);
                                         }
                                         catch
                                         {
@@ -568,12 +568,12 @@ namespace zenvatra
                 // A button that is not in the array gives -1, which indexes out of range with UDP,
                 // so the catch returns the first config file instead; with TCP the -1 becomes 39
                 // and raises no error.
-                int counter_getter = Array.IndexOf(all_standart_btns, sender);
+                int conf_index = Array.IndexOf(all_standart_btns, sender);
                 if (openvpn_use_tcp_protocol)
                 {
-                    counter_getter += 40;
+                    conf_index += 40;
                 }
-                return all_standart_conf_files[counter_getter];
+                return all_standart_conf_files[conf_index];
             }
             catch
             {
@@ -651,12 +651,12 @@ namespace zenvatra
                         main_connect_standart_ico.Margin = main_connect_standart_ico_margin;
                     }));
                     main_connect_standart_ico.Dispatcher.Invoke(new Action(() => {
-                        var ImageBrush = new ImageBrush();
+                        var brush = new ImageBrush();
                         // The pic, sec_serv, next_serv and last_serv values must be integer
                         // strings; anything else throws in int.Parse and is logged by the catch,
                         // leaving the form partly drawn.
-                        ImageBrush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(pic.ToString()));
-                        main_connect_standart_img.Fill = ImageBrush;
+                        brush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(pic.ToString()));
+                        main_connect_standart_img.Fill = brush;
                     }));
                     connect_main_progressbar.Dispatcher.Invoke(new Action(() => {
                         connect_main_progressbar.Value = 5;
@@ -668,17 +668,17 @@ namespace zenvatra
                         main_connect_standart_ico.Visibility = System.Windows.Visibility.Visible;
                     }));
                     main_connect_standart_ico.Dispatcher.Invoke(new Action(() => {
-                        var ImageBrush = new ImageBrush();
-                        ImageBrush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(pic.ToString()));
-                        main_connect_standart_img.Fill = ImageBrush;
+                        var brush = new ImageBrush();
+                        brush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(pic.ToString()));
+                        main_connect_standart_img.Fill = brush;
                     }));
                     main_connect_double_ico.Dispatcher.Invoke(new Action(() => {
                         main_connect_double_ico.Visibility = System.Windows.Visibility.Visible;
                     }));
                     main_connect_double_ico.Dispatcher.Invoke(new Action(() => {
-                        var ImageBrush = new ImageBrush();
-                        ImageBrush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(sec_serv));
-                        main_connect_double_img.Fill = ImageBrush;
+                        var brush = new ImageBrush();
+                        brush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(sec_serv));
+                        main_connect_double_img.Fill = brush;
                     }));
                     connect_main_progressbar.Dispatcher.Invoke(new Action(() => {
                         connect_main_progressbar.Value = 5;
@@ -690,35 +690,35 @@ namespace zenvatra
                         main_connect_standart_ico.Visibility = System.Windows.Visibility.Visible;
                     }));
                     main_connect_standart_ico.Dispatcher.Invoke(new Action(() => {
-                        var ImageBrush = new ImageBrush();
+                        var brush = new ImageBrush();
                         // In quadro mode the chain is shown with sec_serv and next_serv in the
                         // centre pair and pic and last_serv in the outer quadro slots.
-                        ImageBrush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(sec_serv));
-                        main_connect_standart_img.Fill = ImageBrush;
+                        brush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(sec_serv));
+                        main_connect_standart_img.Fill = brush;
                     }));
                     main_connect_double_ico.Dispatcher.Invoke(new Action(() => {
                         main_connect_double_ico.Visibility = System.Windows.Visibility.Visible;
                     }));
                     main_connect_double_ico.Dispatcher.Invoke(new Action(() => {
-                        var ImageBrush = new ImageBrush();
-                        ImageBrush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(next_serv));
-                        main_connect_double_img.Fill = ImageBrush;
+                        var brush = new ImageBrush();
+                        brush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(next_serv));
+                        main_connect_double_img.Fill = brush;
                     }));
                     main_connect_quadro_first.Dispatcher.Invoke(new Action(() => {
                         main_connect_quadro_first.Visibility = System.Windows.Visibility.Visible;
                     }));
                     main_connect_quadro_first.Dispatcher.Invoke(new Action(() => {
-                        var ImageBrush = new ImageBrush();
-                        ImageBrush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(pic.ToString()));
-                        main_connect_quadro_first_img.Fill = ImageBrush;
+                        var brush = new ImageBrush();
+                        brush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(pic.ToString()));
+                        main_connect_quadro_first_img.Fill = brush;
                     }));
                     main_connect_quadro_last.Dispatcher.Invoke(new Action(() => {
                         main_connect_quadro_last.Visibility = System.Windows.Visibility.Visible;
                     }));
                     main_connect_quadro_last.Dispatcher.Invoke(new Action(() => {
-                        var ImageBrush = new ImageBrush();
-                        ImageBrush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(last_serv));
-                        main_connect_quadro_last_img.Fill = ImageBrush;
+                        var brush = new ImageBrush();
+                        brush.ImageSource = get_new_double_or_quadro_image_on_change(int.Parse(last_serv));
+                        main_connect_quadro_last_img.Fill = brush;
                     }));
                     connect_main_progressbar.Dispatcher.Invoke(new Action(() => {
                         connect_main_progressbar.Value = 5;

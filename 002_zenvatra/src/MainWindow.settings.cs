@@ -143,7 +143,7 @@ namespace zenvatra
         {
             try
             {
-                Process.Start(AppDomain.CurrentDomain.BaseDirectory.ToString() + "/bin/log.txt");
+                Process.Start(AppDomain.CurrentDomain.BaseDirectory + "/bin/log.txt");
             }
             catch
             {
@@ -232,7 +232,7 @@ namespace zenvatra
 
         private static string autostart_task_xml
         {
-            get { return AppDomain.CurrentDomain.BaseDirectory.ToString() + "autostart_task.xml"; }
+            get { return AppDomain.CurrentDomain.BaseDirectory + "autostart_task.xml"; }
         }
 
         private static void run_schtasks(string arguments)

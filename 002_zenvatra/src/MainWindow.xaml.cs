@@ -188,13 +188,13 @@ namespace zenvatra
 
             try
             {
-                string mnsrv_dbl_fst = quadro_combobox_1.SelectedIndex.ToString();
-                string mnsrv_scnd = quadro_combobox_4.SelectedIndex.ToString();
-                string mnsrv_dbl_scnd = quadro_combobox_3.SelectedIndex.ToString();
-                string mnsrv_th = quadro_combobox_2.SelectedIndex.ToString();
-                save_dbl_or_quad_serv_to_main(mnsrv_dbl_fst, mnsrv_scnd, 4, mnsrv_dbl_scnd, mnsrv_th);
+                string first_serv = quadro_combobox_1.SelectedIndex.ToString();
+                string fourth_serv = quadro_combobox_4.SelectedIndex.ToString();
+                string third_serv = quadro_combobox_3.SelectedIndex.ToString();
+                string second_serv = quadro_combobox_2.SelectedIndex.ToString();
+                save_dbl_or_quad_serv_to_main(first_serv, fourth_serv, 4, third_serv, second_serv);
 
-                try_to_connect("2:" + int.Parse(mnsrv_dbl_fst) + "-" + int.Parse(mnsrv_th) + "-" + int.Parse(mnsrv_dbl_scnd) + "-" + int.Parse(mnsrv_scnd), e);
+                try_to_connect("2:" + int.Parse(first_serv) + "-" + int.Parse(second_serv) + "-" + int.Parse(third_serv) + "-" + int.Parse(fourth_serv), e);
             }
             catch
             {
@@ -206,11 +206,11 @@ namespace zenvatra
         {
             try
             {
-                string dbl_vpn_double_vpn_frs_serv = double_combobox_1.SelectedIndex.ToString();
-                string dbl_vpn_double_vpn_second_serv = double_combobox_2.SelectedIndex.ToString();
-                save_dbl_or_quad_serv_to_main(dbl_vpn_double_vpn_frs_serv, dbl_vpn_double_vpn_second_serv, 2);
+                string first_serv = double_combobox_1.SelectedIndex.ToString();
+                string second_serv = double_combobox_2.SelectedIndex.ToString();
+                save_dbl_or_quad_serv_to_main(first_serv, second_serv, 2);
 
-                try_to_connect("1:" + int.Parse(dbl_vpn_double_vpn_frs_serv) + "-" + int.Parse(dbl_vpn_double_vpn_second_serv), e);
+                try_to_connect("1:" + int.Parse(first_serv) + "-" + int.Parse(second_serv), e);
             }
             catch
             {
@@ -357,7 +357,7 @@ namespace zenvatra
                 try
                 {
                     openvpn_log_writer.Close();
-                    System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory.ToString() + @"/config/pass.txt");
+                    System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + @"/config/pass.txt");
                 }
                 catch
                 {
@@ -401,7 +401,7 @@ namespace zenvatra
                 try
                 {
                     openvpn_log_writer.Close();
-                    System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory.ToString() + @"/config/pass.txt");
+                    System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + @"/config/pass.txt");
                 }
                 catch
                 {

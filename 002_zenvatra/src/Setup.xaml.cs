@@ -80,20 +80,17 @@ namespace zenvatra
             {
                 try
                 {
-                    string physical_address = "";
-                    physical_address = this.main_setup_network_inteface.SelectedValue.ToString();
+                    string adapter_name = "";
+                    adapter_name = this.main_setup_network_inteface.SelectedValue.ToString();
                     // Index 0 is always the "По умолчанию" entry added first in begin(), stored as
                     // "0" rather than its label.
                     if (this.main_setup_network_inteface.SelectedIndex == 0)
                     {
-                        physical_address = "0";
+                        adapter_name = "0";
                     }
-                    // FirstOrDefault() gives null when no adapter that is up has a gateway; the
-                    // adapter is saved either way.
-                    var gateway = NetworkInterface.GetAllNetworkInterfaces().SelectMany((NetworkInterface nics) => nics.GetIPProperties().GatewayAddresses, (NetworkInterface nics, GatewayIPAddressInformation props) => new { nics, props }).Where(x => x.nics.OperationalStatus == OperationalStatus.Up).Select(@as => @as.props.Address.ToString()).FirstOrDefault();
                     RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\\\EvtaNor Connector\\\\Config");
 
-                    rk.SetValue("non_block_in", physical_address);
+                    rk.SetValue("non_block_in", adapter_name);
                     rk.Close();
                 }
                 catch
@@ -121,24 +118,21 @@ namespace zenvatra
         public void green_btn_backgroudn_change_click(object sender, RoutedEventArgs e)
         {
             Button btn = (Button)sender;
-            SolidColorBrush brush = new SolidColorBrush();
             // Darker shade while the button is pressed.
-            brush = (SolidColorBrush)new BrushConverter().ConvertFrom("#339213");
+            SolidColorBrush brush = (SolidColorBrush)new BrushConverter().ConvertFrom("#339213");
             btn.Background = brush;
         }
         public void green_btn_backgroudn_change(object sender, RoutedEventArgs e)
         {
             Button btn = (Button)sender;
-            SolidColorBrush brush = new SolidColorBrush();
-            brush = (SolidColorBrush)new BrushConverter().ConvertFrom("#5BCA35");
+            SolidColorBrush brush = (SolidColorBrush)new BrushConverter().ConvertFrom("#5BCA35");
             btn.Background = brush;
         }
         public void green_btn_backgroudn_change_leave(object sender, RoutedEventArgs e)
         {
             Button btn = (Button)sender;
-            SolidColorBrush brush = new SolidColorBrush();
             // Restores the XAML default background when the pointer leaves.
-            brush = (SolidColorBrush)new BrushConverter().ConvertFrom("#3FB618");
+            SolidColorBrush brush = (SolidColorBrush)new BrushConverter().ConvertFrom("#3FB618");
             btn.Background = brush;
         }
         

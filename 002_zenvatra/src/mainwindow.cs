@@ -113,9 +113,7 @@ namespace zenvatra
             #region tb
             // Setting the last DNS check 12 h 1 min 1 s in the past makes any check with an
             // interval up to 12 hours count as already due at the first check after startup.
-            this.last_dns_check = DateTime.Now;
-            TimeSpan re_minus = new TimeSpan(12, 1, 1);
-            this.last_dns_check -= re_minus;
+            this.last_dns_check = DateTime.Now - new TimeSpan(12, 1, 1);
             this.tb = (TaskbarIcon)base.FindResource("MyNotifyIcon");
             tb.TrayLeftMouseUp += new RoutedEventHandler(this.hide_or_restore_window);
             System.Windows.Application.Current.MainWindow.Closing += new CancelEventHandler(this.MainWindow_Closing);
@@ -155,25 +153,25 @@ namespace zenvatra
             online_help_btn.MouseUp += new System.Windows.Input.MouseButtonEventHandler(this.support_chat_open);
             // Only non-null slots get a handler; these arrays are not filled anywhere in this
             // file, so the loops attach nothing unless they are filled before this point.
-            foreach (Button @button6 in this.all_pptp_btn_array)
+            foreach (Button button in this.all_pptp_btn_array)
             {
-                if (@button6 != null)
+                if (button != null)
                 {
-                    @button6.Click += new RoutedEventHandler(this.try_to_connect);
+                    button.Click += new RoutedEventHandler(this.try_to_connect);
                 }
             }
-            foreach (Button @button7 in this.all_standart_openvpn_btn_array)
+            foreach (Button button in this.all_standart_openvpn_btn_array)
             {
-                if (@button7 != null)
+                if (button != null)
                 {
-                    @button7.Click += new RoutedEventHandler(this.try_to_connect);
+                    button.Click += new RoutedEventHandler(this.try_to_connect);
                 }
             }
-            foreach (Button @button8 in this.all_l2tp_btn_array)
+            foreach (Button button in this.all_l2tp_btn_array)
             {
-                if (@button8 != null)
+                if (button != null)
                 {
-                    @button8.Click += new RoutedEventHandler(this.try_to_connect);
+                    button.Click += new RoutedEventHandler(this.try_to_connect);
                 }
             }
             
@@ -230,14 +228,14 @@ namespace zenvatra
                 // IPAddress.Parse throws on anything else, and the empty catch below turns that
                 // into a silent no-op. Array.IndexOf gives -1 when the address is not in
                 // addresslist, and that -1 is passed on in the connect string.
-                String aa = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text.ToString();
-                int bb = Array.IndexOf(this.addresslist, IPAddress.Parse(aa));
-                string cc = "0";
+                String ip_text = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text;
+                int server_index = Array.IndexOf(this.addresslist, IPAddress.Parse(ip_text));
+                string mode = "0";
                 // The connect string is "<mode>:<index>", for example "0:7" for a UDP standard
                 // connection to the server at index 7 of addresslist, or "5:7" when the TCP
                 // protocol switch is on.
-                if (this.openvpn_use_tcp_protocol) { cc = "5"; }
-                this.try_to_connect(cc+":"+bb, e);
+                if (this.openvpn_use_tcp_protocol) { mode = "5"; }
+                this.try_to_connect(mode + ":" + server_index, e);
             }
             catch { }
         }
@@ -263,11 +261,11 @@ namespace zenvatra
                     presenter = GetVisualChild<DataGridCellsPresenter>(row);
                 }
 
-                String aa = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text.ToString();
-                int bb = Array.IndexOf(this.addresslist, IPAddress.Parse(aa));
+                String ip_text = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text;
+                int server_index = Array.IndexOf(this.addresslist, IPAddress.Parse(ip_text));
                 // Mode "3" marks a PPTP connection; the index part is built the same way
                 // as for the standard server grid.
-                this.try_to_connect("3:" + bb, e);
+                this.try_to_connect("3:" + server_index, e);
             }
             catch { }
         }
@@ -290,11 +288,11 @@ namespace zenvatra
 
                     presenter = GetVisualChild<DataGridCellsPresenter>(row);
                 }
-                String aa = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text.ToString();
-                int bb = Array.IndexOf(this.addresslist, IPAddress.Parse(aa));
+                String ip_text = ((TextBlock)((DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(2)).Content).Text;
+                int server_index = Array.IndexOf(this.addresslist, IPAddress.Parse(ip_text));
                 // Mode "4" marks an L2TP connection; a failed parse or lookup ends in
                 // the empty catch as in the other row handlers.
-                this.try_to_connect("4:" + bb, e);
+                this.try_to_connect("4:" + server_index, e);
             }
             catch { }
         }
