@@ -241,7 +241,7 @@ namespace zenvatra
         }
         #endregion
 
-        #region double row click
+        #region pptp_server_row_click
         private void Row_MouseDoubleClick1(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             try
@@ -271,7 +271,7 @@ namespace zenvatra
         }
         #endregion
 
-        #region quad row click
+        #region l2tp_server_row_click
         private void Row_MouseDoubleClick2(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             try
