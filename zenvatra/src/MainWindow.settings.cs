@@ -15,7 +15,7 @@ namespace zenvatra
 {
     /// <summary>
     /// Settings tab of MainWindow: saved settings, autostart task and non-VPN blocking, which the
-    /// JalviZa service (001_Service) carries out.
+    /// JalviZa service (Service/) carries out.
     /// </summary>
     public partial class MainWindow : MetroWindow
     {
