@@ -1,7 +1,6 @@
 using MahApps.Metro.Controls;
 using System;
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
@@ -80,8 +79,7 @@ namespace zenvatra
             {
                 try
                 {
-                    string adapter_name = "";
-                    adapter_name = this.main_setup_network_inteface.SelectedValue.ToString();
+                    string adapter_name = this.main_setup_network_inteface.SelectedValue.ToString();
                     // Index 0 is always the "По умолчанию" entry added first in begin(), stored as
                     // "0" rather than its label.
                     if (this.main_setup_network_inteface.SelectedIndex == 0)
